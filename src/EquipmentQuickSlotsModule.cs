@@ -796,7 +796,7 @@ namespace RalveZo
                         }
                     }
                 }
-                __result = total > 0 ? (float)used / total : 0f;
+                __result = total > 0 ? (float)used / total * 100f : 0f;
                 return false;
             }
         }
