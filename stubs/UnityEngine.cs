@@ -223,7 +223,6 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        None,
         B,
         V,
         Z
@@ -337,7 +336,6 @@ namespace TMPro
 
     public enum TextAlignmentOptions
     {
-        Center,
         Bottom
     }
 
