@@ -44,8 +44,6 @@ namespace BepInEx.Logging
 
         public string SourceName { get; }
 
-        public void LogInfo(object data) => Log("Info", data);
-
         public void LogWarning(object data) => Log("Warning", data);
 
         public void LogError(object data) => Log("Error", data);

@@ -78,7 +78,6 @@ namespace UnityEngine
         {
             var component = (Component)Activator.CreateInstance(type, true);
             component.gameObject = this;
-            component.name = name;
             m_components.Add(component);
             Call(component, "Awake");
             return component;

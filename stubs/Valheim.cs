@@ -18,8 +18,6 @@ public struct Vector2i
         this.x = x;
         this.y = y;
     }
-
-    public override string ToString() => $"({x}, {y})";
 }
 
 public class ItemDrop : MonoBehaviour
