@@ -843,7 +843,7 @@ namespace RalveZo
                 if (slot.x < 0 || slot.y < 0)
                 {
                     RalveZoPlugin.ModLog?.LogWarning("Ausrüstung konnte nicht abgelegt werden: normales Inventar ist voll.");
-                    return false;
+                    return true;
                 }
                 item.m_gridPos = slot;
                 NotifyChanged(player.GetInventory());

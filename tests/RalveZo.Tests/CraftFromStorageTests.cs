@@ -183,15 +183,25 @@ namespace RalveZo.Tests
         }
 
         [Fact]
-        public void Smelter_TakesFromTheChestOnlyWhenSwitchedOnAndThePlayerCarriesNone()
+        public void Smelter_TakesFromTheChestOnlyWhenSwitchedOnAndThePlayerCarriesNoneButHasRoom()
         {
             var ore = Prefab("CopperOre");
+            var coal = Prefab("Coal");
             var smelter = new GameObject("Smelter", typeof(Smelter)).GetComponent<Smelter>();
             smelter.m_ores.Add(ore.GetComponent<ItemDrop>());
+            smelter.m_fuelItem = coal.GetComponent<ItemDrop>();
             var chest = Chest(5f, ore, 3);
+            chest.GetInventory().AddItem(coal, 2);
             Assert.False(smelter.OnAddOre(Player, null));
 
             Set(CraftFromStorageModule.FeedProcessingStations, true);
+            FillNormalRows();
+            Assert.False(smelter.OnAddOre(Player, null));
+            Assert.False(smelter.OnAddFuel(Player, null));
+            Assert.Equal(3, chest.GetInventory().CountItems("CopperOre"));
+            Assert.Equal(2, chest.GetInventory().CountItems("Coal"));
+
+            Inventory.GetAllItems().Clear();
             Give(ore, 1, 0, 0);
             Assert.True(smelter.OnAddOre(Player, null));
             Assert.Equal(3, chest.GetInventory().CountItems("CopperOre"));

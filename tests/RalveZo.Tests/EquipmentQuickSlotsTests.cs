@@ -16,15 +16,6 @@ namespace RalveZo.Tests
 
         private void PlayerFrame() => Player.gameObject.SendMessage("Update");
 
-        private void FillNormalRows()
-        {
-            var stone = Prefab("Stone");
-            for (int i = 0; i < 32; i++)
-            {
-                Give(stone, 1, i % 8, i / 8);
-            }
-        }
-
         private InventoryGrid OpenGrid()
         {
             var grid = new GameObject("Grid", typeof(InventoryGrid)).GetComponent<InventoryGrid>();
@@ -90,7 +81,7 @@ namespace RalveZo.Tests
         }
 
         [Fact]
-        public void EquipmentRow_SwapsTheOccupant_AndRefusesUnequipWhenFull()
+        public void EquipmentRow_SwapsTheOccupant_AndUnequipsInPlaceWhenFull()
         {
             var stick = Give(Prefab("Stick"), 1, 1, 4);
             var chest = Give(Prefab("Tunic", ItemType.Chest), 1, 2, 2);
@@ -101,7 +92,7 @@ namespace RalveZo.Tests
             Inventory.GetAllItems().Remove(stick);
             FillNormalRows();
             var log = CaptureLog(() => Player.UnequipItem(chest, false));
-            Assert.True(chest.m_equipped);
+            Assert.False(chest.m_equipped);
             Assert.Equal(new Vector2i(1, 4), At(chest));
             Assert.Contains("Ausrüstung konnte nicht abgelegt werden: normales Inventar ist voll.", log);
         }

@@ -69,6 +69,15 @@ namespace RalveZo.Tests
             return item;
         }
 
+        protected void FillNormalRows()
+        {
+            var stone = Prefab("Stone");
+            for (int i = 0; i < 32; i++)
+            {
+                Give(stone, 1, i % 8, i / 8);
+            }
+        }
+
         protected Container Chest(float distance, GameObject prefab = null, int amount = 0)
         {
             var chest = new GameObject("Chest", typeof(Container)).GetComponent<Container>();

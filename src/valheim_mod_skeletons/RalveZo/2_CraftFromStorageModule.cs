@@ -462,8 +462,10 @@ namespace RalveZo
                     }
 
                     GameObject prefab = cookable.m_dropPrefab;
-                    inv.RemoveOneItem(cookable);
-                    user.GetInventory().AddItem(prefab, 1);
+                    if (user.GetInventory().AddItem(prefab, 1) != null)
+                    {
+                        inv.RemoveOneItem(cookable);
+                    }
                     break;
                 }
             }
@@ -507,8 +509,10 @@ namespace RalveZo
                     }
 
                     GameObject prefab = fuel.m_dropPrefab;
-                    inv.RemoveOneItem(fuel);
-                    user.GetInventory().AddItem(prefab, 1);
+                    if (user.GetInventory().AddItem(prefab, 1) != null)
+                    {
+                        inv.RemoveOneItem(fuel);
+                    }
                     break;
                 }
             }
