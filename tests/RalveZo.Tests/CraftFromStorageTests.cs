@@ -30,6 +30,14 @@ namespace RalveZo.Tests
             return station;
         }
 
+        private static Smelter SmelterFor(GameObject ore, GameObject fuel)
+        {
+            var smelter = new GameObject("Smelter", typeof(Smelter)).GetComponent<Smelter>();
+            smelter.m_ores.Add(ore.GetComponent<ItemDrop>());
+            smelter.m_fuelItem = fuel.GetComponent<ItemDrop>();
+            return smelter;
+        }
+
         [Fact]
         public void NearbyContainers_GiveEachChestInRangeOnce()
         {
@@ -166,9 +174,7 @@ namespace RalveZo.Tests
             Set(CraftFromStorageModule.FeedProcessingStations, true);
             var ore = Prefab("CopperOre");
             var coal = Prefab("Coal");
-            var smelter = new GameObject("Smelter", typeof(Smelter)).GetComponent<Smelter>();
-            smelter.m_ores.Add(ore.GetComponent<ItemDrop>());
-            smelter.m_fuelItem = coal.GetComponent<ItemDrop>();
+            var smelter = SmelterFor(ore, coal);
             var chest = Chest(5f, ore, 3);
             chest.GetInventory().AddItem(coal, 2);
 
@@ -187,9 +193,7 @@ namespace RalveZo.Tests
         {
             var ore = Prefab("CopperOre");
             var coal = Prefab("Coal");
-            var smelter = new GameObject("Smelter", typeof(Smelter)).GetComponent<Smelter>();
-            smelter.m_ores.Add(ore.GetComponent<ItemDrop>());
-            smelter.m_fuelItem = coal.GetComponent<ItemDrop>();
+            var smelter = SmelterFor(ore, coal);
             var chest = Chest(5f, ore, 3);
             chest.GetInventory().AddItem(coal, 2);
             Assert.False(smelter.OnAddOre(Player, null));
