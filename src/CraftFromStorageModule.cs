@@ -110,8 +110,7 @@ namespace RalveZo
 
             try
             {
-                bool ok = (bool)ContainerCheckAccess.Invoke(container, new object[] { player.GetPlayerID() });
-                return ok;
+                return (bool)ContainerCheckAccess.Invoke(container, new object[] { player.GetPlayerID() });
             }
             catch
             {
@@ -150,8 +149,7 @@ namespace RalveZo
 
             try
             {
-                object station = GetCurrentCraftingStation.Invoke(player, null);
-                return station as CraftingStation;
+                return GetCurrentCraftingStation.Invoke(player, null) as CraftingStation;
             }
             catch
             {
@@ -366,14 +364,14 @@ namespace RalveZo
                     }
 
                     string itemName = requirement.m_resItem.m_itemData.m_shared.m_name;
-                    int inPlayer = CountAvailable(__instance, itemName);
-                    if (mode == Player.RequirementMode.CanAlmostBuild && inPlayer <= 0)
+                    int available = CountAvailable(__instance, itemName);
+                    if (mode == Player.RequirementMode.CanAlmostBuild && available <= 0)
                     {
                         __result = false;
                         return false;
                     }
 
-                    if (mode != Player.RequirementMode.CanAlmostBuild && inPlayer < requirement.m_amount)
+                    if (mode != Player.RequirementMode.CanAlmostBuild && available < requirement.m_amount)
                     {
                         __result = false;
                         return false;
@@ -454,15 +452,13 @@ namespace RalveZo
                         continue;
                     }
 
-                    object found = FindCookableItem.Invoke(__instance, new object[] { inv });
-                    ItemDrop.ItemData cookable = found as ItemDrop.ItemData;
+                    ItemDrop.ItemData cookable = FindCookableItem.Invoke(__instance, new object[] { inv }) as ItemDrop.ItemData;
                     if (cookable == null || cookable.m_dropPrefab == null)
                     {
                         continue;
                     }
 
-                    GameObject prefab = cookable.m_dropPrefab;
-                    if (user.GetInventory().AddItem(prefab, 1) != null)
+                    if (user.GetInventory().AddItem(cookable.m_dropPrefab, 1) != null)
                     {
                         inv.RemoveOneItem(cookable);
                     }
@@ -508,8 +504,7 @@ namespace RalveZo
                         continue;
                     }
 
-                    GameObject prefab = fuel.m_dropPrefab;
-                    if (user.GetInventory().AddItem(prefab, 1) != null)
+                    if (user.GetInventory().AddItem(fuel.m_dropPrefab, 1) != null)
                     {
                         inv.RemoveOneItem(fuel);
                     }
