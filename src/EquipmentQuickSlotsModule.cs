@@ -34,7 +34,7 @@ namespace RalveZo
 
         private static int QuickRow => _baseRows + 1;
 
-        private static int TargetRows => _baseRows < 1 ? 6 : Mathf.Min(9, _baseRows + 2);
+        private static int TargetRows => _baseRows < 1 ? 6 : Mathf.Min(9, _baseRows + ExtraRows);
 
         private static readonly FieldInfo InventoryHeightField = AccessTools.Field(typeof(Inventory), "m_height");
         private static readonly FieldInfo GridInventoryField = AccessTools.Field(typeof(InventoryGrid), "m_inventory");
@@ -566,7 +566,7 @@ namespace RalveZo
                 _baseRows = rows;
                 if (_baseRows <= 7)
                 {
-                    rows = Mathf.Min(9, _baseRows + 2);
+                    rows = Mathf.Min(9, _baseRows + ExtraRows);
                 }
             }
 
@@ -732,18 +732,18 @@ namespace RalveZo
                     return true;
                 }
                 EnsurePlayer(Player.m_localPlayer);
-                var used = 0;
+                var empty = 0;
                 for (int y = 0; y < _baseRows; y++)
                 {
                     for (int x = 0; x < __instance.GetWidth(); x++)
                     {
                         if (__instance.GetItemAt(x, y) == null)
                         {
-                            used++;
+                            empty++;
                         }
                     }
                 }
-                __result = used;
+                __result = empty;
                 return false;
             }
         }
