@@ -346,14 +346,13 @@ namespace RalveZo
                         player.EquipItem(item, false);
                     }
                 }
-                var target = new Vector2i();
                 foreach (var item in new List<ItemDrop.ItemData>(inventory.GetAllItems()))
                 {
                     if (item == null) continue;
                     if (!player.IsItemEquiped(item)) continue;
                     var idx = EquipmentIndex(item);
                     if (idx < 0) continue;
-                    target = new Vector2i(idx, EquipmentRow);
+                    var target = new Vector2i(idx, EquipmentRow);
                     if (item.m_gridPos.x != target.x || item.m_gridPos.y != target.y)
                     {
                         if (MoveEquippedItemToSlot(player, item)) changed = true;
@@ -459,8 +458,7 @@ namespace RalveZo
                 rect.offsetMin = new Vector2(2, 1);
                 rect.offsetMax = new Vector2(-2, -1);
                 label = go.GetComponent<TextMeshProUGUI>();
-                var amountObj = ElementAmountField?.GetValue(element);
-                var source = amountObj as TMP_Text;
+                var source = ElementAmountField?.GetValue(element) as TMP_Text;
                 if (source != null)
                 {
                     label.font = source.font;
@@ -469,7 +467,7 @@ namespace RalveZo
                 label.alignment = TextAlignmentOptions.Bottom;
                 label.raycastTarget = false;
             }
-            label.enabled = ShowInventoryLabels != null ? ShowInventoryLabels.Value : false;
+            label.enabled = ShowInventoryLabels != null && ShowInventoryLabels.Value;
             label.text = text;
         }
 
@@ -495,11 +493,9 @@ namespace RalveZo
             var total = size * QuickSlotCount + gap * (QuickSlotCount - 1);
             var left = (Screen.width - total) / 2f;
             var top = Screen.height - 145f;
-            Rect rect;
-            Rect uv = new Rect();
             for (int i = 0; i < QuickSlotCount; i++)
             {
-                rect = new Rect(left + i * (size + gap), top, size, size);
+                var rect = new Rect(left + i * (size + gap), top, size, size);
                 GUI.Box(rect, "");
                 var item = inventory.GetItemAt(i, QuickRow);
                 if (item != null)
@@ -509,7 +505,7 @@ namespace RalveZo
                     {
                         var src = icon.textureRect;
                         var texture = icon.texture;
-                        uv = new Rect(src.x / texture.width, src.y / texture.height, src.width / texture.width, src.height / texture.height);
+                        var uv = new Rect(src.x / texture.width, src.y / texture.height, src.width / texture.width, src.height / texture.height);
                         GUI.DrawTextureWithTexCoords(new Rect(rect.x + 4, rect.y + 4, rect.width - 8, rect.height - 8), texture, uv);
                     }
                     if (item.m_stack > 1)
@@ -518,9 +514,9 @@ namespace RalveZo
                     }
                 }
                 var label = "";
-                if (i == 0) { var k0 = QuickSlot1Key.Value; label = k0.MainKey.ToString(); }
-                if (i == 1) { var k1 = QuickSlot2Key.Value; label = k1.MainKey.ToString(); }
-                if (i == 2) { var k2 = QuickSlot3Key.Value; label = k2.MainKey.ToString(); }
+                if (i == 0) label = QuickSlot1Key.Value.MainKey.ToString();
+                if (i == 1) label = QuickSlot2Key.Value.MainKey.ToString();
+                if (i == 2) label = QuickSlot3Key.Value.MainKey.ToString();
                 GUI.Label(new Rect(rect.x + 3, rect.y + 2, 30, 18), label);
             }
         }
@@ -871,8 +867,7 @@ namespace RalveZo
                 {
                     return false;
                 }
-                var dragObj = GuiDragItemField?.GetValue(__instance);
-                var drag = dragObj as ItemDrop.ItemData;
+                var drag = GuiDragItemField?.GetValue(__instance) as ItemDrop.ItemData;
                 if (IsEquipmentPosition(pos))
                 {
                     if (drag != null && !ItemFitsEquipmentPosition(drag, pos))
@@ -951,8 +946,7 @@ namespace RalveZo
                     {
                         continue;
                     }
-                    var buttonObj = ElementButtonField?.GetValue(element);
-                    var button = buttonObj as Button;
+                    var button = ElementButtonField?.GetValue(element) as Button;
                     if (button == null)
                     {
                         continue;
